@@ -350,13 +350,10 @@ namespace FECodigoBarra
 
                 // Save the image to a stream 
                 MemoryStream memStream = new MemoryStream();
-                // The length is set before writing and the stream position stays at 0, so the
-                // bitmap overwrites from the start. A bitmap shorter than 7999 bytes leaves zero
-                // padding after it.
-                memStream.SetLength(7999);
+                memStream.Capacity = 7999;
                 image.Save(memStream, System.Drawing.Imaging.ImageFormat.Bmp);
                 // Finally return the content of the memory stream as byte[] data 
-                byte[] ImageComoBinario = memStream.GetBuffer();
+                byte[] ImageComoBinario = memStream.ToArray();
 
                 SqlCommand cmdd = new SqlCommand("USP_FactImagenBarra", cn);
                 cmdd.CommandType = CommandType.StoredProcedure;
