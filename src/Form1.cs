@@ -108,15 +108,16 @@ namespace FECodigoBarra
         /// <summary>
         /// Returns true only when the payload is built, the barcode generated and the image stored.
         /// Any exception along the way, including a missing row or column, turns into false with no
-        /// message.
+        /// message. The connection is closed either way.
         /// </summary>
         public bool GeneraTextoPlano(string prefijo, string documento, string importeLetra)
         {
+            SqlConnection cn = null;
             try
             {
                 textoPlano = "";
 
-                SqlConnection cn = new SqlConnection("Data Source=" + serv + "; Initial Catalog=" + bd + ";Persist Security Info=True ;User ID=" + usu + ";Password=" + pas);
+                cn = new SqlConnection("Data Source=" + serv + "; Initial Catalog=" + bd + ";Persist Security Info=True ;User ID=" + usu + ";Password=" + pas);
                 cn.Open();
 
                 SqlCommand cm = new SqlCommand("USP_FactDocumentoVentaTXT", cn);
@@ -360,7 +361,6 @@ namespace FECodigoBarra
                 cmdd.Parameters.Add("@CodigoDocumento", DbType.String);
                 cmdd.Parameters["@CodigoDocumento"].Value = documento;
                 cmdd.Parameters.Add("@Imagen", ImageComoBinario);
-                // Runs on the connection opened above, which is never closed in this method.
                 cmdd.ExecuteNonQuery();
 
                 lGeneraCod = true;
@@ -368,6 +368,13 @@ namespace FECodigoBarra
             catch (Exception)
             {
                 lGeneraCod = false;
+            }
+            finally
+            {
+                if (cn != null)
+                {
+                    cn.Dispose();
+                }
             }
             return lGeneraCod;
         }
