@@ -42,7 +42,8 @@ namespace FECodigoBarra
 
         /// <summary>
         /// Runs the whole job with no user input: split the input string, build and store the
-        /// barcode, then quit. The form is never left open to interact with.
+        /// barcode, then quit. The form is never left open to interact with. A failure writes its
+        /// message to the error output and quits with exit code 1.
         /// </summary>
         private void Form1_Load(object sender, EventArgs e)
         {
@@ -56,7 +57,11 @@ namespace FECodigoBarra
 
             obtenerdatos(xInforest);
 
-            GeneraTextoPlano(prefijo, documento, importeLetra);
+            if (!GeneraTextoPlano(prefijo, documento, importeLetra))
+            {
+                Console.Error.WriteLine(mensaje);
+                Environment.ExitCode = 1;
+            }
 
             Application.Exit();
         }
@@ -107,8 +112,8 @@ namespace FECodigoBarra
         }
         /// <summary>
         /// Returns true only when the payload is built, the barcode generated and the image stored.
-        /// Any exception along the way, including a missing row or column, turns into false with no
-        /// message. The connection is closed either way.
+        /// Any exception along the way, including a missing row or column, turns into false and leaves
+        /// its message in mensaje. The connection is closed either way.
         /// </summary>
         public bool GeneraTextoPlano(string prefijo, string documento, string importeLetra)
         {
@@ -365,8 +370,9 @@ namespace FECodigoBarra
 
                 lGeneraCod = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                mensaje = ex.Message;
                 lGeneraCod = false;
             }
             finally
