@@ -112,8 +112,8 @@ namespace FECodigoBarra
         }
         /// <summary>
         /// Returns true only when the payload is built, the barcode generated and the image stored.
-        /// Any exception along the way, including a missing row or column, turns into false and leaves
-        /// its message in mensaje. The connection is closed either way.
+        /// Any exception along the way, including a missing row or column, turns into false and
+        /// leaves its message in mensaje. The connection is closed either way.
         /// </summary>
         public bool GeneraTextoPlano(string prefijo, string documento, string importeLetra)
         {
