@@ -12,8 +12,8 @@ namespace FECodigoBarra
 
     public partial class Form1 : Form
     {
-        public string serv = config.AppSettings.Settings["SERVIDOR"].Value.ToString();
-        public string bd = config.AppSettings.Settings["BASEDATO"].Value.ToString();
+        public string serv = config.AppSettings.Settings["SERVIDOR"].Value;
+        public string bd = config.AppSettings.Settings["BASEDATO"].Value;
 
         public string usu = "dbuser";
         public string pas = "<DB_PASSWORD>";
@@ -105,9 +105,6 @@ namespace FECodigoBarra
             // kind. An input with no second field leaves documento empty, and Substring then
             // throws.
             prefijo = documento.Substring(0, 1);
-
-            documento = documento.ToString();
-            importeLetra = importeLetra.ToString();
 
         }
         /// <summary>
